@@ -1,0 +1,12 @@
+using Tftp.Net;
+using UClassLibrary;
+using WindowsFirewallHelper;
+using System.Net.NetworkInformation;
+using System.Windows;
+
+namespace DorroVan.FileTransfer {
+	/// <summary>
+	/// Raised with each notice from the file-transfer server.
+	/// </summary>
+	public delegate void ServerNotificationHandler(FtpNotification transferData);
+}
