@@ -5,7 +5,7 @@ using System.Runtime.CompilerServices;
 using System.Windows;
 using System.Windows.Controls;
 using UClassLibrary;
-using UPTK_Extension.UPTK_Extension_Wrapper;
+using static UPTK_Extension.UPTK_Extension_Wrapper;
 
 namespace DorroVan
 {

@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Linq;
 using DorroVan.Fup;
-using DorroVan.Tftp;
 using UClassLibrary;
 
 namespace DorroVan
@@ -387,7 +386,7 @@ namespace DorroVan
             int groupCount = 0;
             foreach (var dev in FilteredDevices)
             {
-                if (dev.Status != DeviceDescriptor.eAliveStatus.ALIVE)
+                if (dev.Status != DeviceDescriptor.eDeviceStatus.ALIVE)
                 {
                     if (dev.GroupSelection == DeviceDescriptor.eGroupSelection.IPC_SERVER)
                     {

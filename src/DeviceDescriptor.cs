@@ -2278,7 +2278,7 @@ namespace DorroVan
                 // NORRERIA modes go through StandardInterface, and the device is not marked as
                 // rebooting here. That happens when OnRebootCmdResult(true) arrives.
                 LastRetryTime = DateTime.Now;
-                messageSent = StandardInterface.Send_CMD_IPV_NORRERIA_REBOOT(this.IpAddr, localMac);
+                messageSent = StandardInterface.Send_CMD_IPV_TRAME_REBOOT(this.IpAddr, localMac);
 				// True only for a non-silent reboot that was sent. OnRebootCmdResult turns a later
 				// failure into COMMAND_ERROR only in that case, so a failed silent reboot leaves
 				// the substate as it is.

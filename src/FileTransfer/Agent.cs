@@ -17,7 +17,7 @@ namespace DorroVan.FileTransfer
     /// Static transfer helper. Client transfers are serialized by m_syncTransfer, and each local
     /// server has its own lock.
     /// </summary>
-    internal class Agent
+    internal partial class Agent
     {
 
         public Agent()

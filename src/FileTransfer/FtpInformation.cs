@@ -1,7 +1,7 @@
 using System;
 using System.IO;
 
-using UClassLibrary.Utils;
+using static UClassLibrary.Utils;
 
 namespace DorroVan.FileTransfer
 {

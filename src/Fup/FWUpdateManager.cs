@@ -279,7 +279,7 @@ namespace DorroVan.Fup
                     // and are only logged. Only READ operations reach the device, and the lock is
                     // held during the device callback.
                     DeviceDescriptor dev = m_tftpDownloads[transferData.ClientIP];
-                    if (transferData.Operation == FtpOp.READ)
+                    if (transferData.Operation == FtpNotification.eOperation.RD)
                     {
                         dev.OnTftpReadOperation(transferData.State, transferData.StatusInfo, 
                                                 transferData.TargetPath, transferData.progressPercentage);
@@ -709,7 +709,7 @@ namespace DorroVan.Fup
             if (string.IsNullOrWhiteSpace(message) || string.IsNullOrWhiteSpace(deviceMac))
                 return;
             // Only fully polled devices take device messages, while reboot results below accept
-            // any mode except NONE. The MAC lookup is an exact string match.
+            // any mode except OFF. The MAC lookup is an exact string match.
             DeviceDescriptor dev = DeviceList.Find(item => item.MacAddr.Equals(deviceMac));
             if (dev != null && dev.Polling == ePollingMode.FULL)
                 dev.GetResponseHandling(message);
@@ -750,7 +750,7 @@ namespace DorroVan.Fup
             if (string.IsNullOrWhiteSpace(deviceIp))
                 return;
             DeviceDescriptor dev = DeviceList.Find(item => item.IpAddr.Equals(deviceIp));
-            if (dev != null && dev.Polling != ePollingMode.NONE)
+            if (dev != null && dev.Polling != ePollingMode.OFF)
                 dev.OnRebootCmdResult(success);
         }
 
