@@ -141,12 +141,17 @@ namespace DorroVan
             cmbNetwork.SelectedItem = SelectedNetwork;
             if (SelectedNetwork == null)
             {
-                new StyledMessageBox(this).ShowNoNetworkSelected();
+                // A project's network that is not active here; a new project has none yet.
+                if (!string.IsNullOrEmpty(m_projects.Data.LocalNetworkIP))
+                    new StyledMessageBox(this).ShowNoNetworkSelected();
                 return;
             }
             FupChecker.LocalNetworkIp = m_projects.Data.LocalNetworkIP;
             FupDistributor.LocalNetworkMac = m_projects.Data.LocalNetworkMAC;
             m_subnetResult = -1;
+            // The list shows this network's map, a project's saved one included, until discovery
+            // changes it.
+            OnDevicesMapChanged(null);
             UPTK_Extension_Wrapper.StartDiscovery(m_projects.Data.LocalNetworkMAC, DISCOVERY_TIME_MS);
             if (m_projects.Data.IpervoiceProvisioning && m_projects.Data.IsProvisioningSetupValid)
                 AskProvisioningServer();
@@ -522,8 +527,8 @@ namespace DorroVan
         {
             SaveFileDialog dlg = new SaveFileDialog();
             dlg.Filter = PROJECT_FILTER;
-            if (dlg.ShowDialog(this) == true && m_projects.NewProject(dlg.FileName))
-                ApplyNetwork();
+            if (dlg.ShowDialog(this) == true)
+                m_projects.NewProject(dlg.FileName);
         }
 
         private void OnButtonOpenProject(object sender, RoutedEventArgs e)
