@@ -163,8 +163,6 @@ namespace UClassLibrary
 
         public class NetworkInterfaceData
         {
-            public string Name { get; set; }
-            public string Description { get; set; }
             public PhysicalAddress MacAddress { get; set; }
             public IPAddress IpAddress { get; set; }
             public IPAddress SubnetMask { get; set; }
@@ -190,8 +188,6 @@ namespace UClassLibrary
 
                         list.Add(new NetworkInterfaceData
                         {
-                            Name = nic.Name,
-                            Description = nic.Description,
                             MacAddress = nic.GetPhysicalAddress(),
                             IpAddress = addr.Address,
                             SubnetMask = addr.IPv4Mask
