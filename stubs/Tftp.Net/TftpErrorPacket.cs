@@ -29,10 +29,5 @@ namespace Tftp.Net
         {
             get { return new TftpErrorPacket(6, "File already exists"); }
         }
-
-        public override string ToString()
-        {
-            return "TFTP error " + ErrorCode + ": " + ErrorMessage;
-        }
     }
 }

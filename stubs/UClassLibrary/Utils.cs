@@ -128,24 +128,15 @@ namespace UClassLibrary
         }
 
         /// <summary>
-        /// Update channels, the first is the default.
+        /// The update channel; this stand-in has only the release one.
         /// </summary>
         public enum eRuntimeDataLevel
         {
-            RELEASE = 0,
-            BETA
+            RELEASE = 0
         }
 
-        /// <summary>
-        /// RELEASE unless HKCU\SOFTWARE\Belbedex\RuntimeDataLevel names another level.
-        /// </summary>
         public static eRuntimeDataLevel GetCurrentRuntimeDataLevel()
         {
-            string name = SystemRegistryManager.ReadRegKeyStringValue(SystemRegistryManager.HKEY_CURRENT_USER, @"SOFTWARE\Belbedex", "RuntimeDataLevel");
-            eRuntimeDataLevel level;
-            if (!string.IsNullOrWhiteSpace(name) && Enum.TryParse(name.Trim(), true, out level) && Enum.IsDefined(typeof(eRuntimeDataLevel), level))
-                return level;
-
             return eRuntimeDataLevel.RELEASE;
         }
 

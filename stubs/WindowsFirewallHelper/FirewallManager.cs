@@ -14,7 +14,6 @@ namespace WindowsFirewallHelper
 
     public enum FirewallAction
     {
-        Block,
         Allow
     }
 
@@ -28,9 +27,6 @@ namespace WindowsFirewallHelper
     {
         string Name { get; }
         FirewallDirection Direction { get; set; }
-        FirewallProfiles Profiles { get; }
-        FirewallAction Action { get; }
-        string ApplicationName { get; }
     }
 
     /// <summary>
@@ -62,25 +58,19 @@ namespace WindowsFirewallHelper
         /// </summary>
         public IFirewallRule CreateApplicationRule(FirewallProfiles profiles, string name, FirewallAction action, string applicationPath)
         {
-            return new FirewallRule(name, profiles, action, applicationPath);
+            return new FirewallRule(name);
         }
 
         private sealed class FirewallRule : IFirewallRule
         {
-            public FirewallRule(string name, FirewallProfiles profiles, FirewallAction action, string applicationName)
+            public FirewallRule(string name)
             {
                 Name = name;
-                Profiles = profiles;
-                Action = action;
-                ApplicationName = applicationName;
                 Direction = FirewallDirection.Inbound;
             }
 
             public string Name { get; private set; }
             public FirewallDirection Direction { get; set; }
-            public FirewallProfiles Profiles { get; private set; }
-            public FirewallAction Action { get; private set; }
-            public string ApplicationName { get; private set; }
         }
     }
 }
