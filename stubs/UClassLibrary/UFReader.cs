@@ -91,6 +91,8 @@ namespace UClassLibrary
             InputFile = path;
             LoadedFup = new List<FupInfo>();
             SetProgress(progress, 0);
+            // The caller also works in the folder it gives (and in its parent), whatever is read.
+            Directory.CreateDirectory(m_extractionDir);
 
             if (string.IsNullOrWhiteSpace(path) || !File.Exists(path))
                 return eUFResult.FILE_NOT_FOUND;
