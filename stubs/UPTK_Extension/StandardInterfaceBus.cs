@@ -2,6 +2,7 @@
 // subscriptions, commands sent as STDINT datagrams, notifications) (see README).
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Net;
 using System.Text;
 
@@ -23,6 +24,11 @@ namespace UPTK_Extension
                                                   StringBuilder sResponse, StringBuilder sRegister0, StringBuilder sRegister1);
 
         private const string CMP_TRACE = "IPS_TRACE_STANDARD_INT";
+        private const string SUB_TRACE_INIT = "FRAMEWORK_INIT_TRACE";
+        private const string SUB_TRACE_ENABLE = "FRAMEWORK_ENABLE_LOG_MODULE";
+        private static readonly object s_traceLock = new object();
+        private static StreamWriter s_trace;
+        private static bool s_traceEnabled;
         private static volatile pfnStdIntReceiveData s_callback;
         private static readonly HashSet<string> s_subscribed = new HashSet<string>();
 
@@ -43,14 +49,17 @@ namespace UPTK_Extension
             /// <summary>
             /// Returns 0 when sent, -1 without a session (not initialised, or no callback), -2 when
             /// no interface was chosen, -3 when the send fails. Trace configuration (IPS_TRACE_STANDARD_INT)
-            /// is accepted locally once initialised.
+            /// is applied locally once initialised.
             /// </summary>
             public int SendCommand()
             {
                 if (s_socket == null)
                     return -1;
                 if (component == CMP_TRACE)
+                {
+                    ConfigureTrace(subCommand, parameter);
                     return 0;
+                }
                 if (s_callback == null)
                     return -1;
                 IPAddress broadcast = s_broadcast;
@@ -62,6 +71,41 @@ namespace UPTK_Extension
                     text.Append((f ?? string.Empty).Replace('\n', ' ')).Append('\n');
                 text.Append(sData ?? string.Empty);
                 return Send(TAG_STDINT, s_localMac, Encoding.UTF8.GetBytes(text.ToString()), broadcast) ? 0 : -3;
+            }
+        }
+
+        /// <summary>
+        /// FRAMEWORK_INIT_TRACE "logType|logOptions|logFileName" opens the named file for appending;
+        /// FRAMEWORK_ENABLE_LOG_MODULE "target|module|logLevel" turns the trace on for a level other
+        /// than 0 and off for 0.
+        /// </summary>
+        private static void ConfigureTrace(string subCommand, string parameter)
+        {
+            string[] p = (parameter ?? string.Empty).Split('|');
+            if (p.Length < 3)
+                return;
+            lock (s_traceLock)
+            {
+                if (subCommand == SUB_TRACE_INIT && p[2].Length > 0)
+                {
+                    if (s_trace != null)
+                        s_trace.Dispose();
+                    s_trace = new StreamWriter(p[2], true) { AutoFlush = true };
+                }
+                else if (subCommand == SUB_TRACE_ENABLE)
+                    s_traceEnabled = p[2] != "0";
+            }
+        }
+
+        /// <summary>
+        /// One trace line for a datagram sent (TX) or received (RX): time, direction, tag, peer.
+        /// </summary>
+        private static void Trace(string direction, string tag, IPAddress peer)
+        {
+            lock (s_traceLock)
+            {
+                if (s_traceEnabled && s_trace != null)
+                    s_trace.WriteLine(DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fff") + " " + direction + " " + tag + " " + peer);
             }
         }
 

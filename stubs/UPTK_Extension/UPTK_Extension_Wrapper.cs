@@ -265,6 +265,7 @@ namespace UPTK_Extension
             try
             {
                 socket.SendTo(datagram, new IPEndPoint(ip, s_port));
+                Trace("TX", tag, ip);
                 return true;
             }
             catch (Exception)
@@ -301,6 +302,7 @@ namespace UPTK_Extension
                 string mac = Encoding.ASCII.GetString(buffer, first + 1, second - first - 1).Trim();
                 byte[] payload = new byte[n - second - 1];
                 Array.Copy(buffer, second + 1, payload, 0, payload.Length);
+                Trace("RX", tag, ((IPEndPoint)from).Address);
                 try
                 {
                     Dispatch(tag, mac, ((IPEndPoint)from).Address, payload);

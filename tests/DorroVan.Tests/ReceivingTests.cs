@@ -55,6 +55,31 @@ namespace DorroVan.Tests
         }
 
         [Fact]
+        public void UptkTraceLogsDatagramsOnlyWhileEnabled()
+        {
+            UPTK_Extension_Wrapper.InitUptk();
+            string file = System.IO.Path.GetTempFileName();
+            UPTK_Extension_Wrapper.DATAFORREADTAGS d = new UPTK_Extension_Wrapper.DATAFORREADTAGS();
+            // Datagrams left queued by other tests are read first.
+            while (UPTK_Extension_Wrapper.readTAG_Size(d, 0, 0) >= 0) { }
+            Assert.True(StandardInterface.Send_SUB_IPSTRACE_INIT(1, 0, file));
+            Assert.True(StandardInterface.Send_SUB_IPSTRACE_ENABLE(0, "*", 1));
+            PlayDevice(FWUpdateProtocol.RESPONSE_TAG, "<devices/>");
+            Assert.Equal(10, UPTK_Extension_Wrapper.readTAG_Size(d, 5000, 0));
+            Assert.True(StandardInterface.Send_SUB_IPSTRACE_ENABLE(0, "*", 0));
+            PlayDevice(FWUpdateProtocol.RESPONSE_TAG, "<devices/>");
+            Assert.Equal(10, UPTK_Extension_Wrapper.readTAG_Size(d, 5000, 0));
+
+            // The trace file stays open for writing, so it is read with write sharing.
+            using (System.IO.StreamReader r = new System.IO.StreamReader(new System.IO.FileStream(file, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.ReadWrite)))
+            {
+                string[] lines = r.ReadToEnd().Split(new[] { '\n' }, System.StringSplitOptions.RemoveEmptyEntries);
+                Assert.Single(lines);
+                Assert.EndsWith(" RX " + FWUpdateProtocol.RESPONSE_TAG + " 127.0.0.1", lines[0].TrimEnd());
+            }
+        }
+
+        [Fact]
         public void SubscriptionsAreKeyedBySpecificityAndBadOnesRefused()
         {
             StandardInterface si = StandardInterface.getInstance();
