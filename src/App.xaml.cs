@@ -218,6 +218,7 @@ namespace DorroVan
                 if (msgBox.ShowApplicationRunning(pNames[matchProcessIndex]) == MessageBoxResult.Cancel)
                 {
                     Application.Current.Shutdown();
+                    return;
                 }
                 else
                 {

@@ -47,6 +47,7 @@ namespace DorroVan
         private eGuiMode m_guiMode = eGuiMode.UNDEFINED_MODE;
         private FWUpdateState m_lastManagerState = FWUpdateState.IDLE;
         private int m_subnetResult = -1;
+        private bool m_restorePolling;
 
         public event PropertyChangedEventHandler PropertyChanged;
         private void NotifyPropertyChanged(string propertyName)
@@ -153,8 +154,7 @@ namespace DorroVan
             // changes it.
             OnDevicesMapChanged(null);
             UPTK_Extension_Wrapper.StartDiscovery(m_projects.Data.LocalNetworkMAC, DISCOVERY_TIME_MS);
-            if (m_projects.Data.IpervoiceProvisioning && m_projects.Data.IsProvisioningSetupValid)
-                AskProvisioningServer();
+            AskProvisioningServer();
         }
 
         private void OnNetworkAddressChanged(object sender, EventArgs e)
@@ -186,18 +186,20 @@ namespace DorroVan
             else if (m_configuration.IsSystemInfoSet(Configuration.SystemInfo.SYSINFO_IPV_SERVER))
                 mode = m_configuration.IsSystemInfoSet(Configuration.SystemInfo.SYSINFO_PROTECTED_IPC_VERSION) ? eGuiMode.ACTIVE_MODE : eGuiMode.PASSIVE_MODE;
 
+            // Boxes are shown after this handler returns, which frees the library's receive thread.
             StyledMessageBox msgBox = new StyledMessageBox(this);
+            eGuiMode current = GuiMode;
             if (FupDistributor.CommandRunning)
             {
                 // The running command keeps the current mode and polling.
-                if (mode != GuiMode)
-                    msgBox.ShowGuiModeSwitchFailed(mode, GuiMode);
+                if (mode != current)
+                    Dispatcher.BeginInvoke(new Action(() => msgBox.ShowGuiModeSwitchFailed(mode, current)));
                 return;
             }
-            if (mode != GuiMode)
+            if (mode != current)
             {
                 GuiMode = mode;
-                msgBox.ShowGuiModeMessage(mode);
+                Dispatcher.BeginInvoke(new Action(() => msgBox.ShowGuiModeMessage(mode)));
             }
             m_configuration.SetPollingMode(PollingMode);
 
@@ -278,10 +280,11 @@ namespace DorroVan
             if (result != m_subnetResult)
             {
                 m_subnetResult = result;
+                // Shown after the map-changed handler returns, as in OnEndOfDiscovery.
                 if (result == 1)
-                    new StyledMessageBox(this).ShowNetworkCheckWarning();
+                    Dispatcher.BeginInvoke(new Action(() => new StyledMessageBox(this).ShowNetworkCheckWarning()));
                 else if (result == 2)
-                    new StyledMessageBox(this).ShowNetworkCheckError();
+                    Dispatcher.BeginInvoke(new Action(() => new StyledMessageBox(this).ShowNetworkCheckError()));
             }
         }
 
@@ -437,8 +440,8 @@ namespace DorroVan
         }
 
         /// <summary>
-        /// Turns polling off, which ends the running command. Returns false when the operator
-        /// declines.
+        /// Turns polling off, which ends the running command; once none runs, the devices get back
+        /// the mode's polling. Returns false when the operator declines.
         /// </summary>
         public bool StopAutomation(bool askConfirmation)
         {
@@ -449,6 +452,9 @@ namespace DorroVan
             bool downloading = m_configuration.GetAllDevices().Any(d => d.DeviceSubstate == FWUpdateSubstate.DOWNLOADING
                                                                      || d.DeviceSubstate == FWUpdateSubstate.S_DOWNLOADING);
             m_configuration.SetPollingMode(ePollingMode.OFF);
+            m_restorePolling = FupDistributor.CommandRunning;
+            if (!m_restorePolling)
+                m_configuration.SetPollingMode(PollingMode);
             if (downloading)
                 msgBox.ShowAbortedDownloadWarning();
             return true;
@@ -472,6 +478,11 @@ namespace DorroVan
         {
             m_configuration.LockAll(FupDistributor.CommandRunning);
             UpdateImportAllowed();
+            if (m_restorePolling && !FupDistributor.CommandRunning)
+            {
+                m_restorePolling = false;
+                m_configuration.SetPollingMode(PollingMode);
+            }
             if (state == FWUpdateState.SRV_MONITOR)
                 StandardInterface.Send_CMD_UPGRADE_ASK_DEV_STATUS();
             if (state == FWUpdateState.WARNING)
@@ -519,6 +530,8 @@ namespace DorroVan
         private void OnImportResult(bool success, string error)
         {
             FupDistributor.SetLocalMupInfo(success ? FupChecker.FupDetails : null);
+            // The Update column (VersionMatch) follows the imported versions.
+            RefreshDeviceList();
         }
         #endregion
 
@@ -563,6 +576,10 @@ namespace DorroVan
                 case "LocalNetworkIP":
                     ApplyNetwork();
                     break;
+                case "IpervoiceProvisioning":
+                case "ProvisioningServer":
+                    AskProvisioningServer();
+                    break;
                 case "UptkLogEnable":
                     StandardInterface.Send_SUB_IPSTRACE_INIT(data.UptkLogEnable ? 1 : 0, 0, Path.Combine(App.UptkFolder, "uptk.log"));
                     StandardInterface.Send_SUB_IPSTRACE_ENABLE(0, "*", data.UptkLogEnable ? 1 : 0);
@@ -604,8 +621,13 @@ namespace DorroVan
                 FupDistributor.OnRebootCmdResult(msg.parameter.Split('|')[0], msg.response == "OK");
         }
 
+        /// <summary>
+        /// Asks only with a network chosen here and provisioning on and valid.
+        /// </summary>
         private void AskProvisioningServer()
         {
+            if (SelectedNetwork == null || !m_projects.Data.IpervoiceProvisioning || !m_projects.Data.IsProvisioningSetupValid)
+                return;
             string cmd = FWUpdateProtocol.FormatCmd_IpervoiceGetDevices(string.Empty, string.Empty, string.Empty, string.Empty);
             FWUpdateProtocol.CmdSender.SendAsync(cmd, m_projects.Data.LocalNetworkMAC, m_projects.Data.ProvisioningServer, string.Empty, FWUpdateProtocol.QUERY_TAG);
             m_provisioningTimer.Start();
