@@ -116,10 +116,12 @@ namespace DorroVan
             {
                 // Only a changed address that parses is applied. Owner is told before the property
                 // listeners.
+                IPAddress parsed;
                 if (value != m_ipAddress.ToString())
                 {
-                    if (System.Net.IPAddress.TryParse(value, out m_ipAddress))
+                    if (System.Net.IPAddress.TryParse(value, out parsed))
                     {
+                        m_ipAddress = parsed;
                         if(this.Owner != null)
                             this.Owner.OnDeviceDataChanged(this, "IpAddr");
                         NotifyPropertyChanged("IpAddr");

@@ -161,6 +161,9 @@ namespace DorroVan.Tests
             // An unchecked device is reset and not polled.
             DeviceDescriptor dev = Device();
             dev.Polling = ePollingMode.FULL;
+            // An address that does not parse (a descriptor without one) keeps the last one.
+            dev.IpAddr = "";
+            Assert.Equal("127.0.0.1", dev.IpAddr);
             dev.SetInactive(FWUpdateState.SAFE_DOWNLOAD, FWUpdateSubstate.DOWNLOAD_ERROR);
             Assert.False(dev.SendCommandHandling(LOCAL_MAC, FWUpdateState.IDLE));
             Assert.Equal(FWUpdateSubstate.IDLE, dev.DeviceSubstate);
