@@ -114,7 +114,7 @@ namespace DorroVan.FileTransfer
                 return false;
 
             // server location
-            string localDeviceFile = Path.Combine(serverPath, uploadUri.AbsolutePath.Substring(1));
+            string localDeviceFile = Path.Combine(serverPath, Uri.UnescapeDataString(uploadUri.AbsolutePath.Substring(1)));
 
             try
             {
@@ -158,7 +158,11 @@ namespace DorroVan.FileTransfer
                 if (m_FtpServer.Start(port))
                     UClassLibrary.Utils.LogN("FTP server listening on port " + port.ToString());
                 else
+                {
                     UClassLibrary.Utils.LogN("FTP server could not start on port" + port.ToString());
+                    m_FtpServer = null;
+                    return false;
+                }
             }
 
             return true;
@@ -227,6 +231,7 @@ namespace DorroVan.FileTransfer
         /// </summary>
         static void FtpDownloadFile(Uri remoteUri, string localFile)
         {
+            FtpWebResponse response = null;
             try
             {
                 FtpWebRequest rqst = (FtpWebRequest)WebRequest.Create(remoteUri);
@@ -243,7 +248,7 @@ namespace DorroVan.FileTransfer
                 rqst.Timeout = 10 * 1000;
                 rqst.Method = WebRequestMethods.Ftp.DownloadFile;
 
-                FtpWebResponse response = (FtpWebResponse)rqst.GetResponse();
+                response = (FtpWebResponse)rqst.GetResponse();
                 Stream strm = response.GetResponseStream();
                 using (FileStream fs = new FileStream(localFile, FileMode.Create))
                 {
@@ -297,6 +302,10 @@ namespace DorroVan.FileTransfer
             {
                 m_errorMsg = UClassLibrary.Utils.LogException(ex2);
                 m_transferOk = false;
+                // e.g. the local file could not be created: the response and its data connection
+                // are still open.
+                if (response != null)
+                    response.Close();
             }
 
             finally
@@ -321,9 +330,10 @@ namespace DorroVan.FileTransfer
         /// </summary>
         static void FtpUploadFile(string localFile, Uri remoteUri)
         {
+            FtpWebRequest rqst = null;
             try
             {
-                FtpWebRequest rqst = (FtpWebRequest)WebRequest.Create(remoteUri);
+                rqst = (FtpWebRequest)WebRequest.Create(remoteUri);
 
                 rqst.UseBinary = true;
                 rqst.UsePassive = true;
@@ -374,10 +384,14 @@ namespace DorroVan.FileTransfer
                 }
             }
 
-            catch (WebException wex)
+            catch (Exception wex)
             {
                 m_errorMsg = UClassLibrary.Utils.LogException(wex);
                 m_transferOk = false;
+                // e.g. the local file is missing: the request and its data connection are still
+                // open.
+                if (rqst != null)
+                    rqst.Abort();
             }
 
             finally
@@ -585,28 +599,31 @@ namespace DorroVan.FileTransfer
 
         static void OnServerTransferProgress(ITftpTransfer transfer, TftpTransferProgress progress)
         {
-            string key = transfer.UserContext.ToString();
-            FtpNotification transferData = m_tProgressMap[key];
-            transferData.SetState(FtpNotification.eTransferState.Progress, progress.ToString());
-
-            // Report every 8%, or every 2048 bytes when no percentage is known
-            int percentage = Convert.ToInt32(progress.GetPercentage() * 100);
-            if (percentage >= 0)
+            lock (m_syncTftpServer)
             {
-                if (percentage >= transferData.progressPercentage + 8)
+                string key = transfer.UserContext.ToString();
+                FtpNotification transferData = m_tProgressMap[key];
+                transferData.SetState(FtpNotification.eTransferState.Progress, progress.ToString());
+
+                // Report every 8%, or every 2048 bytes when no percentage is known
+                int percentage = Convert.ToInt32(progress.GetPercentage() * 100);
+                if (percentage >= 0)
+                {
+                    if (percentage >= transferData.progressPercentage + 8)
+                    {
+                        transferData.progressBytes = progress.TransferredBytes;
+                        transferData.progressPercentage = percentage;
+                        OutputTransferStatus(transferData);
+                    }
+                }
+                else if (progress.TransferredBytes >= transferData.progressBytes + 2048)
                 {
                     transferData.progressBytes = progress.TransferredBytes;
+                    // Stores the negative percentage, which keeps later calls on the byte branch.
                     transferData.progressPercentage = percentage;
                     OutputTransferStatus(transferData);
                 }
-            }
-            else if (progress.TransferredBytes >= transferData.progressBytes + 2048)
-            {
-                transferData.progressBytes = progress.TransferredBytes;
-                // Stores the negative percentage, which keeps later calls on the byte branch.
-                transferData.progressPercentage = percentage;
-                OutputTransferStatus(transferData);
-            }
+            } //lock
         } //OnServerTransferProgress
 
 
@@ -618,24 +635,30 @@ namespace DorroVan.FileTransfer
         /// </summary>
         static void OnServerTransferError(ITftpTransfer transfer, TftpTransferError error)
         {
-            string key = transfer.UserContext.ToString();
-            FtpNotification transferData = m_tProgressMap[key];
-            transferData.SetState(FtpNotification.eTransferState.Error, error.ToString());
-            OutputTransferStatus(transferData);
-            // Removing the entry on error keeps the in-progress count limited to running
-            // transfers.
-            m_tProgressMap.Remove(key);
+            lock (m_syncTftpServer)
+            {
+                string key = transfer.UserContext.ToString();
+                FtpNotification transferData = m_tProgressMap[key];
+                transferData.SetState(FtpNotification.eTransferState.Error, error.ToString());
+                OutputTransferStatus(transferData);
+                // Removing the entry on error keeps the in-progress count limited to running
+                // transfers.
+                m_tProgressMap.Remove(key);
+            } //lock
         } //OnServerTransferError
 
 
         static void OnServerTransferFinished(ITftpTransfer transfer)
         {
-            string key = transfer.UserContext.ToString();
-            FtpNotification transferData = m_tProgressMap[key];
-            transferData.SetState(FtpNotification.eTransferState.Completed, "");
-            OutputTransferStatus(transferData);
-            // A finished transfer leaves the map, so TftpTransferInProgress can go false.
-            m_tProgressMap.Remove(key);
+            lock (m_syncTftpServer)
+            {
+                string key = transfer.UserContext.ToString();
+                FtpNotification transferData = m_tProgressMap[key];
+                transferData.SetState(FtpNotification.eTransferState.Completed, "");
+                OutputTransferStatus(transferData);
+                // A finished transfer leaves the map, so TftpTransferInProgress can go false.
+                m_tProgressMap.Remove(key);
+            } //lock
         } //OnServerTransferFinished
 
 
@@ -701,7 +724,7 @@ namespace DorroVan.FileTransfer
                 tftpClient = new TftpClient(remoteUri.Host, remoteUri.Port);
 
             // TFTP names are sent relative, without the leading '/' of AbsolutePath.
-            string remoteRelativeFile = remoteUri.AbsolutePath.Substring(1);
+            string remoteRelativeFile = Uri.UnescapeDataString(remoteUri.AbsolutePath.Substring(1));
 
             using (ITftpTransfer transfer = tftpClient.Download(remoteRelativeFile))
             {
@@ -742,7 +765,7 @@ namespace DorroVan.FileTransfer
             else
                 tftpClient = new TftpClient(remoteUri.Host, remoteUri.Port);
 
-            string remoteRelativeFile = remoteUri.AbsolutePath.Substring(1);
+            string remoteRelativeFile = Uri.UnescapeDataString(remoteUri.AbsolutePath.Substring(1));
 
             using (ITftpTransfer transfer = tftpClient.Upload(remoteRelativeFile))
             {

@@ -96,12 +96,23 @@ namespace DorroVan.Tests
 
             try
             {
+                // A port already taken: the start fails, and a start on the freed port is not
+                // refused.
+                TcpListener taken = new TcpListener(IPAddress.Any, port);
+                taken.Start();
+                try { Assert.False(Agent.StartFtpServer(port, m_work)); }
+                finally { taken.Stop(); }
+
                 Assert.True(Agent.StartFtpServer(port, m_work));
                 Assert.True(Agent.DownloadFile(new Uri(server + "served.bin"), local));
                 Assert.Equal(served, File.ReadAllBytes(local));
 
                 Assert.True(Agent.UploadFile(toSend, new Uri(server + "up.bin")));
                 Assert.Equal(sent, File.ReadAllBytes(Path.Combine(m_work, "up.bin")));
+
+                // A local file that is missing fails the upload, and its session ends.
+                Assert.False(Agent.UploadFile(Path.Combine(m_root, "missing.bin"), new Uri(server + "missing.bin")));
+                Assert.True(SpinWait.SpinUntil(() => !Agent.FtpTransferInProgress, 5000));
 
                 // A wrong password is refused and nothing is received.
                 string wrong = "ftp://" + user + ":" + pass + "x@127.0.0.1:" + port + "/served.bin";
