@@ -22,7 +22,7 @@ namespace DorroVan
         public CmdInfoWindow()
         {
             this.DataContext = this;
-            // The singleton outlives this window. This handler is removed in OnWindowClosing.
+            // The singleton outlives this window. These handlers are removed in OnWindowClosing.
             FupDistributor.CommandProgressEvent += OnFupDistributorProgress;
             FupDistributor.PropertyChanged += OnFupDistributorPropertyChanged;
             this.InitializeComponent();
@@ -118,6 +118,7 @@ namespace DorroVan
             else
             {
                 FupDistributor.CommandProgressEvent -= OnFupDistributorProgress;
+                FupDistributor.PropertyChanged -= OnFupDistributorPropertyChanged;
             }
 
             if (this.Owner != null)

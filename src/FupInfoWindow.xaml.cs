@@ -74,13 +74,19 @@ namespace DorroVan
 
         /// <summary>
         /// Captures the normal brush before anything changes it. It then replays the current import
-        /// state so a window opened after the import finished shows the result.
+        /// state so a window opened after the import finished shows the result, and one opened
+        /// while it runs shows it loading.
         /// </summary>
         private void OnWindowInitialized(object sender, EventArgs e)
         {
             fupListView.SelectedIndex = 0;
             m_normalBrush = m_LoadingProgressBar.Foreground;
             m_errorBrush = new System.Windows.Media.SolidColorBrush((Color)Application.Current.Resources["myErrorColor"]);
+            if (FWCheckManager.Instance.IsRunning)
+            {
+                OnFupValidatorProgress(0);
+                return;
+            }
             OnFupValidatorResult(FWCheckManager.Instance.MupReady, FWCheckManager.Instance.LastError);
             // 100 fills the bar without overwriting the replayed status text.
             OnFupValidatorProgress(100);

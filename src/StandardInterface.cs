@@ -383,7 +383,8 @@ namespace DorroVan
 
         /// <summary>
         /// Clears local subscriptions and resets the singleton. It does not unregister anything
-        /// with the native layer, so a later getInstance registers a new callback.
+        /// with the native layer, so the callback stays rooted in m_pCallBack until a later
+        /// getInstance registers a new one.
         /// </summary>
         public void Dispose()
         {
@@ -392,7 +393,6 @@ namespace DorroVan
                 m_dispatcherMap.Clear();
             }
 
-            m_pCallBack = null;
             m_singletone = null;
         }
     }

@@ -283,7 +283,7 @@ namespace DorroVan
                 // Every other target is named through the same converter the UI uses, so the name
                 // matches what the user sees.
                 GuiModeStringConverter converter = new GuiModeStringConverter();
-                string targetStr = (string)converter.Convert(targetGuiMode, Type.GetType("string", false, false), null, null);
+                string targetStr = (string)converter.Convert(targetGuiMode, typeof(string), null, null);
                 msg = msg.Replace("{0}", targetStr);
             }
             return Show(msg, MessageBoxButton.OK, MessageBoxImage.Exclamation);

@@ -119,7 +119,7 @@ namespace DorroVan.FileTransfer
                 // From 21 the next port is 16111. Otherwise it steps by 21 while below 19979
                 // (19990 - 10 - 1), so 16111 becomes 16132 and 19978 becomes 19999. Any port of
                 // 19979 or more wraps back to 16111.
-                newPortFTP = (portFTP == GetDefaultPort(ProtocolType.ftp))
+                newPortFTP = (GetFtpPort() == GetDefaultPort(ProtocolType.ftp))
                     ? 16111 : ((portFTP < 19990 - 10 - 1) ? (portFTP + 21) : 16111);
             }
 

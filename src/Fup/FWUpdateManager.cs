@@ -962,13 +962,13 @@ namespace DorroVan.Fup
                             string tmp0 = record[0].Trim();
                             // Both model names are stored under one combined key, so a device
                             // reporting either name has to be looked up with that combined key.
-                            // Add throws on a repeated key, including when both names appear.
+                            // A repeated key keeps the last version listed.
                             if ((tmp0.Equals("1139.3") ||
                                  tmp0.Equals("1160.3")))
                                 tmp0 = "1160.3-1139.3";
                             string tmp1 = record[1].Trim();
                             Utils.LogV(blanked + tmp0 + " -> Ver. " + tmp1);
-                            m_RemoteMupInfo.Add(tmp0, tmp1);
+                            m_RemoteMupInfo[tmp0] = tmp1;
                         }
                         else
                         {
@@ -980,7 +980,8 @@ namespace DorroVan.Fup
                 {
                     Utils.LogV(msg + "Cleared");
                     // An empty or null server list also drops every reflected device status.
-                    m_ReflectedDeviceStatus.Clear();
+                    lock (m_ReflectedDeviceStatus)
+                        m_ReflectedDeviceStatus.Clear();
                 }
             }
         }

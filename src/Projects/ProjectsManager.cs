@@ -418,16 +418,16 @@ namespace DorroVan.Projects
                             }
                             try
                             {
-                                // A missing attribute keeps the current time. The date is written
-                                // with DateTime.ToString and parsed with TryParse, both in the
-                                // current culture.
+                                // A missing or unreadable attribute keeps the current time. The
+                                // date is written with DateTime.ToString and parsed with TryParse,
+                                // both in the current culture.
                                 pd.CreationDate = DateTime.Now;
                                 xatt = node.Attributes[XATTRIB_CREATIONDATE];
                                 if (xatt != null)
                                 {
                                     DateTime time = pd.CreationDate;
-                                    DateTime.TryParse(xatt.InnerText.Trim(), out time);
-                                    pd.CreationDate = time;
+                                    if (DateTime.TryParse(xatt.InnerText.Trim(), out time))
+                                        pd.CreationDate = time;
                                 }
                             }
                             catch
