@@ -71,7 +71,7 @@ namespace DorroVan
             string ruleRootName = "Belbedex DorroVan ";
             ICollection<IFirewallRule> usedRules = FirewallManager.Instance.Rules;
 
-            bool toBeRemoved = false;
+            bool oldRulesRemoved = false;
 
             try
             {
@@ -82,7 +82,7 @@ namespace DorroVan
                 }
 
                 // Check if there are other rules starting with the rule root name
-                toBeRemoved = !usedRules.Any(x => x.Name.StartsWith(ruleRootName));
+                oldRulesRemoved = !usedRules.Any(x => x.Name.StartsWith(ruleRootName));
             }
             catch
             {
@@ -92,7 +92,7 @@ namespace DorroVan
             }
 
             bool hasSetRules = false;
-            if (toBeRemoved)
+            if (oldRulesRemoved)
             {
                 try
                 {
@@ -102,14 +102,14 @@ namespace DorroVan
                     string path = Assembly.GetExecutingAssembly().Location;
 
                     // Outbound Rule
-                    IFirewallRule ruleIn = FirewallManager.Instance.CreateApplicationRule(profile, ruleRootName + "Rule (Outbound)", FirewallAction.Allow, path);
-                    ruleIn.Direction = FirewallDirection.Outbound;
-                    FirewallManager.Instance.Rules.Add(ruleIn);
+                    IFirewallRule outboundRule = FirewallManager.Instance.CreateApplicationRule(profile, ruleRootName + "Rule (Outbound)", FirewallAction.Allow, path);
+                    outboundRule.Direction = FirewallDirection.Outbound;
+                    FirewallManager.Instance.Rules.Add(outboundRule);
 
                     // Inbound Rule
-                    IFirewallRule ruleOut = FirewallManager.Instance.CreateApplicationRule(profile, ruleRootName + "Rule (Inbound)", FirewallAction.Allow, path);
-                    ruleOut.Direction = FirewallDirection.Inbound;
-                    FirewallManager.Instance.Rules.Add(ruleOut);
+                    IFirewallRule inboundRule = FirewallManager.Instance.CreateApplicationRule(profile, ruleRootName + "Rule (Inbound)", FirewallAction.Allow, path);
+                    inboundRule.Direction = FirewallDirection.Inbound;
+                    FirewallManager.Instance.Rules.Add(inboundRule);
                 }
                 catch
                 {
@@ -123,7 +123,7 @@ namespace DorroVan
             }
 
             // True only when the old rules were cleared and exactly the two new rules are present.
-            return toBeRemoved && hasSetRules;
+            return oldRulesRemoved && hasSetRules;
         }
 
         private void CheckDuplicatedInstance()
@@ -143,17 +143,17 @@ namespace DorroVan
         /// matches any name. If that process matches several names, the highest index wins. Returns
         /// -1 when nothing matches.
         /// </summary>
-        public int IsProcessOpen(List<string> processName)
+        public int IsProcessOpen(List<string> processNames)
         {
             int match = -1;
 
-            foreach (Process processes in Process.GetProcesses())
+            foreach (Process process in Process.GetProcesses())
             {
-                string inName = processes.ProcessName.ToLower();
+                string inName = process.ProcessName.ToLower();
 
-                for (int i = 0; i < processName.Count; i++)
+                for (int i = 0; i < processNames.Count; i++)
                 {
-                    if (inName.Contains(processName[i].ToLower()))
+                    if (inName.Contains(processNames[i].ToLower()))
                     {
                         match = i;
                     }

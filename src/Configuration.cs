@@ -60,7 +60,7 @@ namespace DorroVan
         {
             // SYSINFO_RESET is zero, so passing it clears every flag instead of adding one; any
             // other flag is ORed in and never cleared by itself.
-            m_sysInfo = ((int)flag == 0) ? (int)flag : m_sysInfo | (int)flag;
+            m_sysInfo = (flag == SystemInfo.SYSINFO_RESET) ? (int)flag : m_sysInfo | (int)flag;
         }
 
         public bool IsSystemInfoSet(SystemInfo flag)
@@ -79,24 +79,24 @@ namespace DorroVan
                 return;
             }
 
-            var temp = new List<DeviceDescriptor>();
+            var filtered = new List<DeviceDescriptor>();
 
             foreach (var device in Devices)
             {
                 if (ModelFilter.Model == device.Model.ToUpper())
                 {
-                    temp.Add(device);
+                    filtered.Add(device);
                 }
             }  
             
-            FilteredDevices = temp;
+            FilteredDevices = filtered;
         }
         
         public List<string> GetModelList()
         {
             // Models are sorted and de-duplicated. For example, B, A, B gives "ALL MODELS", A, B.
             // An empty device list gives an empty list with no NO_FILTER entry.
-            var modelList = (from o in Devices select o.Model).OrderBy(Model => Model).Distinct().ToList();
+            var modelList = (from o in Devices select o.Model).OrderBy(model => model).Distinct().ToList();
             if (DeviceCount > 0)
                 modelList.Insert(0, Filter.NO_FILTER);
             return modelList;

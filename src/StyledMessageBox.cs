@@ -54,15 +54,6 @@ namespace DorroVan
             return ret;
         }
 
-        //ShowDuplicatedInstance
-        //ShowApplicationRunning
-        //ShowFirewallAlert
-        //ShowBusyPorts
-        //ShowInitError
-        //ShowIpervoiceResponseTimeout
-        //ShowImportNotAllowed
-        //ShowFupValidatorError
-
         internal MessageBoxResult ShowDuplicatedInstance()
         {
             // Texts are filled in with Replace rather than string.Format, so stray braces in a
@@ -128,7 +119,6 @@ namespace DorroVan
             return Show(msg, MessageBoxButton.OK, MessageBoxImage.Asterisk);
         }
 
-        //ShowHelpDialog(MainWindow.eGuiMode guiMode)
         internal MessageBoxResult ShowHelpDialog(MainWindow.eGuiMode guiMode)
         {
             string msg = String.Empty;
@@ -144,7 +134,6 @@ namespace DorroVan
             return Show(msg, MessageBoxButton.OK, MessageBoxImage.Asterisk);
         }
 
-        //ShowUpgradeConfirmation(selectionMap = null)
         internal MessageBoxResult ShowUpgradeConfirmation(Dictionary<string, int> selectionMap = null)
         {
             string msg;
@@ -157,35 +146,30 @@ namespace DorroVan
             return Show(msg, MessageBoxButton.YesNo, MessageBoxImage.Question);
         }
 
-        //ShowAlertFromIdle
         internal MessageBoxResult ShowAlertFromIdle()
         {
             string msg = Application.Current.Resources["AlertFromIdle"].ToString();
             return Show(msg, MessageBoxButton.OK, MessageBoxImage.Exclamation);
         }
 
-        //ShowAlertFromClearAbort
         internal MessageBoxResult ShowAlertFromClearAbort()
         {
             string msg = Application.Current.Resources["AlertFromClearAbort"].ToString();
             return Show(msg, MessageBoxButton.OK, MessageBoxImage.Exclamation);
         }
 
-        //ShowAlertFromUpdate
         internal MessageBoxResult ShowAlertFromUpdate()
         {
             string msg = Application.Current.Resources["AlertFromUpdate"].ToString();
             return Show(msg, MessageBoxButton.OK, MessageBoxImage.Exclamation);
         }
 
-        //ShowAlertFromSetFlex
         internal MessageBoxResult ShowAlertFromSetFlex()
         {
             string msg = Application.Current.Resources["AlertFromSetFlex"].ToString();
             return Show(msg, MessageBoxButton.OK, MessageBoxImage.Exclamation);
         }
 
-        //ShowFlexConfigConfirmation(selectionMap)
         internal MessageBoxResult ShowFlexConfigConfirmation(Dictionary<string, int> selectionMap)
         {
             string msg = Application.Current
@@ -193,21 +177,18 @@ namespace DorroVan
             return Show(msg, MessageBoxButton.YesNo, MessageBoxImage.Question);
         }
 
-        //ShowAskForFileImport(upgradeFile)
         internal MessageBoxResult ShowAskForFileImport(string upgradeFile)
         {
             string msg = Application.Current.Resources["AskForFileImport"].ToString().Replace("{0}", upgradeFile);
             return Show(msg, MessageBoxButton.YesNo, MessageBoxImage.Question);
         }
 
-        //ShowConfirmStopAutomation
         internal MessageBoxResult ShowConfirmStopAutomation()
         {
             string msg = Application.Current.Resources["ConfirmStopAutomation"].ToString();
             return Show(msg, MessageBoxButton.YesNo, MessageBoxImage.Question);
         }
 
-        //ShowAskRemoveDevices
         internal MessageBoxResult ShowAskRemoveDevices()
         {
             string msg = Application.Current.Resources["AskRemoveDevices"].ToString();
@@ -216,28 +197,24 @@ namespace DorroVan
             return Show(msg, MessageBoxButton.YesNo, MessageBoxImage.Exclamation);
         }
 
-        //ShowAskSaveOnExit
         internal MessageBoxResult ShowAskSaveOnExit()
         {
             string msg = Application.Current.Resources["AskSaveOnExit"].ToString();
             return Show(msg, MessageBoxButton.YesNo, MessageBoxImage.Question);
         }
 
-        //ShowNoNetworkSelected
         internal MessageBoxResult ShowNoNetworkSelected()
         {
             string msg = Application.Current.Resources["NoNetworkSelected"].ToString();
             return Show(msg, MessageBoxButton.OK, MessageBoxImage.Exclamation);
         }
 
-        //ShowWorkingNetworkDisconnected
         internal MessageBoxResult ShowWorkingNetworkDisconnected()
         {
             string msg = Application.Current.Resources["WorkingNetworkDisconnected"].ToString();
             return Show(msg, MessageBoxButton.OK, MessageBoxImage.Asterisk);
         }
 
-        //ShowGuiModeMessage(eGuiMode mode)
         internal MessageBoxResult ShowGuiModeMessage(MainWindow.eGuiMode guiMode)
         {
             string msg = String.Empty;
@@ -271,8 +248,7 @@ namespace DorroVan
             return Show(msg, MessageBoxButton.OK, image);
         }
 
-        //ShowGuiModeSwitchFailed(eGuiMode target, eGuiMode actual)
-        internal MessageBoxResult ShowGuiModeSwitchFailed(MainWindow.eGuiMode targetGuiMode, MainWindow.eGuiMode newMode)
+        internal MessageBoxResult ShowGuiModeSwitchFailed(MainWindow.eGuiMode targetGuiMode, MainWindow.eGuiMode currentGuiMode)
         {
             string msg = "";
             if (targetGuiMode == MainWindow.eGuiMode.PASSIVE_MODE)
@@ -289,28 +265,24 @@ namespace DorroVan
             return Show(msg, MessageBoxButton.OK, MessageBoxImage.Exclamation);
         }
 
-        //ShowUPTKSocketBusy
         internal MessageBoxResult ShowUPTKSocketBusy()
         {
             string msg = Application.Current.Resources["UPTKSocketBusy"].ToString();
             return Show(msg, MessageBoxButton.OK, MessageBoxImage.Exclamation);
         }
 
-        //ShowAbortedDownloadWarning
         internal MessageBoxResult ShowAbortedDownloadWarning()
         {
             string msg = Application.Current.Resources["AbortedDownloadWarning"].ToString();
             return Show(msg, MessageBoxButton.OK, MessageBoxImage.Exclamation);
         }
 
-        //ShowRemoteMacNotFound
         internal MessageBoxResult ShowRemoteMacNotFound()
         {
             string msg = Application.Current.Resources["RemoteMacNotFound"].ToString();
             return Show(msg, MessageBoxButton.OK, MessageBoxImage.Exclamation);
         }
 
-        //ShowAddDeviceError
         internal MessageBoxResult ShowAddDeviceError()
         {
             string msg = Application.Current.Resources["AddDeviceError"].ToString();
@@ -366,7 +338,6 @@ namespace DorroVan
             return Show(msg, MessageBoxButton.OK, MessageBoxImage.Hand);
         }
 
-        //ShowMissingFupAlert(bool anyUpdatableDevice)
         internal MessageBoxResult ShowMissingFupAlert(bool anyUpdatableDevice)
         {
             string msg;
@@ -382,14 +353,12 @@ namespace DorroVan
             }
         }
 
-        //ShowPlantAlreadyUpdated()
         internal MessageBoxResult ShowPlantAlreadyUpdated()
         {
             string msg = Application.Current.Resources["PlantAlreadyUpdated"].ToString();
             return Show(msg, MessageBoxButton.OK, MessageBoxImage.Asterisk);
         }
 
-        //ShowClearWarningAlert()
         internal MessageBoxResult ShowClearWarningAlert()
         {
             string msg = Application.Current.Resources["ClearWarningAlert"].ToString();

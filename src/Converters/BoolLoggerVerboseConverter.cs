@@ -22,10 +22,10 @@ namespace DorroVan.Converters {
 		public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture) {
 			try {
 				if ((bool)value)
-					return (Log.eVerbosity)Log.eVerbosity.TEST;
+					return Log.eVerbosity.TEST;
 			}
 			catch { }
-			return (Log.eVerbosity)Log.eVerbosity.DEBUG;
+			return Log.eVerbosity.DEBUG;
 		}
 	}
 }

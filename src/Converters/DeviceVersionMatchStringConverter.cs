@@ -15,10 +15,10 @@ namespace DorroVan.Converters
         {
             // A null value gives no value here and falls through to the default text; a value that
             // is neither bool nor null throws an InvalidCastException.
-            bool? m = (bool?)value;
-            if (m.HasValue)
+            bool? match = (bool?)value;
+            if (match.HasValue)
             {
-                if (!m.Value)
+                if (!match.Value)
                 {
                     return NotMatchDataTemplate;
                 }

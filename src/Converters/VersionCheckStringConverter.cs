@@ -14,8 +14,8 @@ namespace DorroVan.Converters {
 		public string VCheck_ObsoleteData { set; get; }
 		public object Convert(object value, Type targetType, object parameter, CultureInfo culture) {
 			// A null or non-enum value throws here, since the unboxing cast has no fallback.
-			var eVersionMatch = (DeviceDescriptor.eVersionMatch)value;
-			switch (eVersionMatch) {
+			var versionMatch = (DeviceDescriptor.eVersionMatch)value;
+			switch (versionMatch) {
 				case DeviceDescriptor.eVersionMatch.OBSOLETE:
 					return VCheck_ObsoleteData;
 				case DeviceDescriptor.eVersionMatch.MISMATCH:
