@@ -223,10 +223,10 @@ namespace DorroVan
                 // The lookup key is the mode value, or value + "_" + option when an option is
                 // present. With an unknown key, FirstOrDefault yields a pair with a null Value, so
                 // Mode keeps its last value.
-                string index = string.IsNullOrWhiteSpace(option) ? value : value + "_" + option;
-                KeyValuePair<string, string> pm = DevMode.dict_deviceMode.FirstOrDefault(x => x.Key == index);
-                if (string.IsNullOrWhiteSpace(pm.Value)) return;
-                this.Mode = pm.Value;
+                string modeKey = string.IsNullOrWhiteSpace(option) ? value : value + "_" + option;
+                KeyValuePair<string, string> modeEntry = DevMode.dict_deviceMode.FirstOrDefault(x => x.Key == modeKey);
+                if (string.IsNullOrWhiteSpace(modeEntry.Value)) return;
+                this.Mode = modeEntry.Value;
             }
             catch
             {
@@ -484,7 +484,7 @@ namespace DorroVan
         private int m_progressPerc;
 
         // Number of downloads (just for TFTP updates)
-        int m_TftfDownloadCount;
+        int m_TftpDownloadCount;
 		// Value for skipping polls
         int m_pollingCounter;
 
@@ -635,8 +635,8 @@ namespace DorroVan
                     this.DownloadedVersion = rspGetStatus.DownloadedVersion;
                     // The version check only sets the logged detail. The substate is
                     // DOWNLOAD_COMPLETED either way.
-                    string v = (fupVersion.Equals(rspGetStatus.DownloadedVersion)) ? "READY TO UPDATE" : "WRONG FUP";
-                    this.setDeviceState(this.DeviceState, FWUpdateSubstate.DOWNLOAD_COMPLETED, v);
+                    string detail = (fupVersion.Equals(rspGetStatus.DownloadedVersion)) ? "READY TO UPDATE" : "WRONG FUP";
+                    this.setDeviceState(this.DeviceState, FWUpdateSubstate.DOWNLOAD_COMPLETED, detail);
                 }
                 else if (rspGetStatus.DownloadStatus == "INTERRUPTED")
                 {
@@ -764,8 +764,8 @@ namespace DorroVan
                     this.ProgressPercentage = 100;
                     this.DownloadedVersion = rspGetStatus.DownloadedVersion;
 
-                    string v = (fupVersion.Equals(rspGetStatus.DownloadedVersion)) ? "READY TO UPDATE" : "WRONG FUP";
-                    this.setDeviceState(this.DeviceState, FWUpdateSubstate.DOWNLOAD_COMPLETED, v);
+                    string detail = (fupVersion.Equals(rspGetStatus.DownloadedVersion)) ? "READY TO UPDATE" : "WRONG FUP";
+                    this.setDeviceState(this.DeviceState, FWUpdateSubstate.DOWNLOAD_COMPLETED, detail);
                 }
                 else
                 {
@@ -819,7 +819,7 @@ namespace DorroVan
                 // failure the substate is unchanged and the request is retried.
                 if (rspUpdate.ResultSuccess)
                 {
-                    this.m_TftfDownloadCount = 0;
+                    this.m_TftpDownloadCount = 0;
                     FWUpdateManager.Instance.registerDeviceForTftpUpdate(this, true);
                     this.setDeviceState(DeviceState, FWUpdateSubstate.S_DOWNLOADING);
                 }
@@ -1074,36 +1074,36 @@ namespace DorroVan
                     // Only Started increments the count, so a restarted transfer uses up one more
                     // of the MAX_RETRY slots.
                     case FtpNotification.eTransferState.Started:
-                        this.m_TftfDownloadCount += 1;
+                        this.m_TftpDownloadCount += 1;
                         // A cramfs transfer forces the counter straight to MAX_RETRY, so it is
                         // always treated as the last file. Its progress starts at 67, and its
                         // completion ends the TFTP phase whatever the count was before.
                         if (targetPath.Contains("cramfs"))
-                            if (this.m_TftfDownloadCount < MAX_RETRY)
+                            if (this.m_TftpDownloadCount < MAX_RETRY)
                             {
                                 // Temporal Fixup Measure: (Jira Plataform #63184)
                                 // Restarted transfers for cramfs files generates
                                 // resend os block #2, then file saved to the TFTP SERVER
                                 // is larger than the sent one.
-                                this.m_TftfDownloadCount = MAX_RETRY;
+                                this.m_TftpDownloadCount = MAX_RETRY;
                             }
                         break;
                     case FtpNotification.eTransferState.Progress:
                         // Each TFTP transfer gets a third of the bar. The base is 1 +
-                        // (m_TftfDownloadCount - 1) * 33, and the transfer's own progress divided
+                        // (m_TftpDownloadCount - 1) * 33, and the transfer's own progress divided
                         // by MAX_RETRY is added to it. Example: the second transfer at 60% shows
                         // 34 + 20 = 54, and the third at 90% shows 67 + 30 = 97.
-                        int currentCount = (1 + (this.m_TftfDownloadCount * 33)) - 33;
-                        this.ProgressPercentage = currentCount + (progressPercentage / MAX_RETRY);
+                        int progressBase = (1 + (this.m_TftpDownloadCount * 33)) - 33;
+                        this.ProgressPercentage = progressBase + (progressPercentage / MAX_RETRY);
                         break;
                     case FtpNotification.eTransferState.Completed:
                         // If fewer than MAX_RETRY transfers have started, more files are expected,
                         // so the bar is parked at the start of the next third (34 after the first,
                         // 67 after the second). Reaching MAX_RETRY ends the TFTP phase: the device
                         // is unregistered and moves to UPDATING.
-                        if (this.m_TftfDownloadCount < MAX_RETRY)
+                        if (this.m_TftpDownloadCount < MAX_RETRY)
                         {
-                            this.ProgressPercentage = 1 + (this.m_TftfDownloadCount * 33);
+                            this.ProgressPercentage = 1 + (this.m_TftpDownloadCount * 33);
                         }
                         else
                         {
@@ -1694,7 +1694,7 @@ namespace DorroVan
             }
 		}
 
-        #region Refactored SendCommandHandling for State IDLE
+        #region SendCommandHandling for State IDLE
         private bool SendCommandOnIDLE(string localMac)
         {
             bool result = false;
@@ -1721,7 +1721,7 @@ namespace DorroVan
         }
         #endregion
 
-        #region Refactored SendCommandHandling for State WARNING
+        #region SendCommandHandling for State WARNING
         private bool SendCommandOnWARNING(string localMac)
         {
             bool result = false;
@@ -1757,7 +1757,7 @@ namespace DorroVan
             return result;
         }
         #endregion
-        #region Refactored SendCommandHandling for State SAFE_DOWNLOAD
+        #region SendCommandHandling for State SAFE_DOWNLOAD
         private bool SendCommandOnSAFE_DOWNLOAD(string localMac)
         {
             // The first call after the manager enters SAFE_DOWNLOAD takes this branch. Later calls
@@ -1884,11 +1884,10 @@ namespace DorroVan
         }
         #endregion
 
-        #region Refactored SendCommandHandling for State SMART_UPDATE
+        #region SendCommandHandling for State SMART_UPDATE
         private bool SendCommandOnSMART_UPDATE(string localMac)
         {
-            //  this.DeviceState != FWUpdateState.SMART_UPDATE   // Initial step
-            if (this.DeviceState != FWUpdateState.SMART_UPDATE)
+            if (this.DeviceState != FWUpdateState.SMART_UPDATE)   // Initial step
             {
                 // Only DOWNLOAD_DELAYED or DOWNLOAD_COMPLETED starts a smart update. Other
                 // substates adopt SMART_UPDATE as they are and wait.
@@ -2025,7 +2024,7 @@ namespace DorroVan
         }
         #endregion
 
-        #region Refactored SendCommandHandling for State CLEAR_WARNING
+        #region SendCommandHandling for State CLEAR_WARNING
         private bool SendCommandOnCLEAR_WARNING(string localMac)
         {
             if (this.DeviceState != FWUpdateState.CLEAR_WARNING)   // Initial step
@@ -2114,7 +2113,7 @@ namespace DorroVan
             }
         }
         #endregion
-        #region Refactored SendCommandHandling for State SETTING_FLEX_CONF
+        #region SendCommandHandling for State SETTING_FLEX_CONF
         private bool SendCommandOnSETTING_FLEX_CONF(string localMac)
         {
             if (this.DeviceState != FWUpdateState.APPLY_FLEX_OPT)   // Initial step

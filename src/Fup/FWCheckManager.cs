@@ -674,7 +674,7 @@ namespace DorroVan.Fup
                 // share is 33.33, an entry 16.67 and a half 8.33, truncated to 8. The phase then
                 // gains 96 rather than 100, and OnImportFinished reports 100 afterwards.
                 double progressPerMIP = (100.0 / fups.Count);
-                List<FtpInformation> m_ftpInfo = new List<FtpInformation>();
+                List<FtpInformation> importedInfos = new List<FtpInformation>();
                 foreach (FupInfo fup in fups)
                 {
                     List<FtpInformation> newInfos = new List<FtpInformation>();
@@ -685,7 +685,7 @@ namespace DorroVan.Fup
                             double FTPprogressWeight = progressPerMIP / newInfos.Count;
 
                             // check duplicated destination model
-                            if (m_ftpInfo.Any(x => { return x.DestinationModel.Equals(ftpInfo.DestinationModel) && x.FloorVersion.Equals(ftpInfo.FloorVersion);}))
+                            if (importedInfos.Any(x => { return x.DestinationModel.Equals(ftpInfo.DestinationModel) && x.FloorVersion.Equals(ftpInfo.FloorVersion);}))
                             {
                                 ftpInfo.FupDetails = App.Current.Resources["FUPDuplicatedDevice"].ToString();
                                 Utils.LogV("Upgrade file processing: DUPLICATED FUP");
@@ -720,11 +720,11 @@ namespace DorroVan.Fup
                         // entries are still added below, without a download test.
                         progress.PhaseProgress += (ulong)progressPerMIP;
                     }
-                    m_ftpInfo.AddRange(newInfos);
+                    importedInfos.AddRange(newInfos);
                 }
                 // Published only after all files are processed; the setter stamps the current
                 // LocalIP on each entry.
-                FupDetails = m_ftpInfo;
+                FupDetails = importedInfos;
                 SelectedFup = ((UFReader)sender).InputFile;
                 // LastError carries the success text as well, and OnImportFinished passes it on as
                 // the result message.

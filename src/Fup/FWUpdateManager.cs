@@ -323,8 +323,8 @@ namespace DorroVan.Fup
         #region SUPERVISOR METHODS
         // Supervised threads for Gui update and state scheduler
         public Dispatcher Supervisor;
-        private DispatcherTimer SupervisorTimer1;
-        private DispatcherTimer SupervisorTimer2;
+        private DispatcherTimer GuiUpdateTimer;
+        private DispatcherTimer DeviceCheckTimer;
 
         private FWUpdateManager()
         {
@@ -333,21 +333,21 @@ namespace DorroVan.Fup
                 // the UI thread. This constructor overload starts each timer.
                 Supervisor = Dispatcher.CurrentDispatcher;
                 // GUI update and manager state switch
-                SupervisorTimer1 = new DispatcherTimer(new TimeSpan(0, 0, 1), DispatcherPriority.Normal, onTimer1, Supervisor);
+                GuiUpdateTimer = new DispatcherTimer(new TimeSpan(0, 0, 1), DispatcherPriority.Normal, onGuiUpdateTimer, Supervisor);
                 // Device farm checks
-                SupervisorTimer2 = new DispatcherTimer(new TimeSpan(0, 0, 5), DispatcherPriority.Normal, onTimer2, Supervisor);
+                DeviceCheckTimer = new DispatcherTimer(new TimeSpan(0, 0, 5), DispatcherPriority.Normal, onDeviceCheckTimer, Supervisor);
                 StartPollingThread();
 
                 // The call to Run() is a blocking call
                 Dispatcher.Run();
 
-                SupervisorTimer1.Start();
-                SupervisorTimer2.Start();
+                GuiUpdateTimer.Start();
+                DeviceCheckTimer.Start();
             })
             { Name = "FWUpdateManager.Supervisor", IsBackground = true }.Start();
         }
 
-        private void onTimer1(object sender, EventArgs e)
+        private void onGuiUpdateTimer(object sender, EventArgs e)
         {
             try
             {
@@ -367,7 +367,7 @@ namespace DorroVan.Fup
             {
             }
         }
-        private void onTimer2(object sender, EventArgs e)
+        private void onDeviceCheckTimer(object sender, EventArgs e)
         {
             try
             {
@@ -405,8 +405,8 @@ namespace DorroVan.Fup
             // The timers are stopped and the dispatcher shut down before the polling thread is
             // freed, so no tick can set the trigger after it is cleared.
             ExitLoop = true;
-            SupervisorTimer2.Stop();
-            SupervisorTimer1.Stop();
+            DeviceCheckTimer.Stop();
+            GuiUpdateTimer.Stop();
             Supervisor.InvokeShutdown();
             SetRefresh(false);
             FreeThread();
@@ -522,12 +522,12 @@ namespace DorroVan.Fup
                 else if (ManagerState == FWUpdateState.SAFE_DOWNLOAD)
                 {
                     int totalDevSelctd = SelectedDevices.Count();
-                    int totalDevWorking = SelectedDevices.Count(d => d.isJobRunning == true);
-                    bool totalDevUnknw = SelectedDevices.Any(d => d.Status == DeviceDescriptor.eDeviceStatus.UNKNOWN);
+                    int totalJobsRunning = SelectedDevices.Count(d => d.isJobRunning == true);
+                    bool anyDevUnknown = SelectedDevices.Any(d => d.Status == DeviceDescriptor.eDeviceStatus.UNKNOWN);
                     // The update phase starts only when every selected device has reached this
                     // state, no job is still running and no device status is UNKNOWN. An empty
                     // selection passes at once.
-                    if (!SelectedDevices.Any(d => d.DeviceState != ManagerState) && totalDevWorking == 0 && !totalDevUnknw)
+                    if (!SelectedDevices.Any(d => d.DeviceState != ManagerState) && totalJobsRunning == 0 && !anyDevUnknown)
                     {
                         ManagerState = FWUpdateState.SMART_UPDATE;
                     }
@@ -556,8 +556,8 @@ namespace DorroVan.Fup
                 else if (ManagerState == FWUpdateState.SMART_UPDATE)
                 {
                     int totalDevSelctd = SelectedDevices.Count();
-                    int totalDevWorking = SelectedDevices.Count(d => d.isJobRunning == true);
-                    if (!SelectedDevices.Any(d => d.DeviceState != ManagerState) && totalDevWorking == 0)
+                    int totalJobsRunning = SelectedDevices.Count(d => d.isJobRunning == true);
+                    if (!SelectedDevices.Any(d => d.DeviceState != ManagerState) && totalJobsRunning == 0)
                     {
                         notifyCommandProgress(100);
                         // A device that ended in TRANSITION_COMPLETED also leaves the manager in
@@ -598,8 +598,8 @@ namespace DorroVan.Fup
                 else if (ManagerState == FWUpdateState.CLEAR_WARNING)
                 {
                     int totalDevSelctd = SelectedDevices.Count();
-                    int totalDevWorking = SelectedDevices.Count(d => d.isJobRunning == true);
-                    if (!SelectedDevices.Any(d => d.DeviceState != ManagerState) && totalDevWorking == 0)
+                    int totalJobsRunning = SelectedDevices.Count(d => d.isJobRunning == true);
+                    if (!SelectedDevices.Any(d => d.DeviceState != ManagerState) && totalJobsRunning == 0)
                     {
                         notifyCommandProgress(100);
                         ManagerState = FWUpdateState.IDLE;
@@ -629,9 +629,9 @@ namespace DorroVan.Fup
                 else if (ManagerState == FWUpdateState.APPLY_FLEX_OPT)
                 {
                     int totalDevSelctd = SelectedDevices.Count();
-                    int totalDevWorking = SelectedDevices.Count(d => d.isJobRunning == true);
-                    bool totalDevUnknw = SelectedDevices.Any(d => d.Status == DeviceDescriptor.eDeviceStatus.UNKNOWN);
-                    if (!SelectedDevices.Any(d => d.DeviceState != ManagerState) && totalDevWorking == 0 && !totalDevUnknw)
+                    int totalJobsRunning = SelectedDevices.Count(d => d.isJobRunning == true);
+                    bool anyDevUnknown = SelectedDevices.Any(d => d.Status == DeviceDescriptor.eDeviceStatus.UNKNOWN);
+                    if (!SelectedDevices.Any(d => d.DeviceState != ManagerState) && totalJobsRunning == 0 && !anyDevUnknown)
                     {
                         notifyCommandProgress(100);
                         bool warning = SelectedDevices.Any(d => d.Status == DeviceDescriptor.eDeviceStatus.ERROR);
@@ -959,16 +959,16 @@ namespace DorroVan.Fup
                         string[] record = pair.Split(new char[] { ':' });
                         if (record.Length == 2)
                         {
-                            string tmp0 = record[0].Trim();
+                            string model = record[0].Trim();
                             // Both model names are stored under one combined key, so a device
                             // reporting either name has to be looked up with that combined key.
                             // A repeated key keeps the last version listed.
-                            if ((tmp0.Equals("1139.3") ||
-                                 tmp0.Equals("1160.3")))
-                                tmp0 = "1160.3-1139.3";
-                            string tmp1 = record[1].Trim();
-                            Utils.LogV(blanked + tmp0 + " -> Ver. " + tmp1);
-                            m_RemoteMupInfo[tmp0] = tmp1;
+                            if ((model.Equals("1139.3") ||
+                                 model.Equals("1160.3")))
+                                model = "1160.3-1139.3";
+                            string version = record[1].Trim();
+                            Utils.LogV(blanked + model + " -> Ver. " + version);
+                            m_RemoteMupInfo[model] = version;
                         }
                         else
                         {

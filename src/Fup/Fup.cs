@@ -1,20 +1,9 @@
-using System.Windows;
-using UPTK_Extension;
-using AutoUpdaterDotNET;
-using UClassLibrary;
-using DorroVan.FileTransfer;
-using DorroVan.Properties;
-using System.Timers;
-
 namespace DorroVan.Fup {
 	#region DeviceStateEnum
 	/// <summary>
-	/// FW upgrade main states
+	/// FW upgrade main states; the exact state is carried in a sub-state.
 	/// </summary>
 	public enum FWUpdateState {
-		/// <summary>
-		/// Main firmware update stages; the exact state is carried in a sub-state.
-		/// </summary>
 		IDLE,
 		SRV_MONITOR,
 		SAFE_DOWNLOAD,
@@ -24,13 +13,10 @@ namespace DorroVan.Fup {
 		CLEAR_WARNING
 	}
 	/// <summary>
-	/// FW upgrade sub states
+	/// FW upgrade sub states, grouped by stage: errors, download monitoring, safe download,
+	/// download and cancel, update, options, then the R_ states.
 	/// </summary>
 	public enum FWUpdateSubstate {
-		/// <summary>
-		/// Grouped by stage: errors, download monitoring, safe download, download and cancel,
-		/// update, options, then the R_ states.
-		/// </summary>
 		IDLE,
 
 		//critical errors
@@ -68,9 +54,7 @@ namespace DorroVan.Fup {
 		FLEXOPTIONS_SETTING,
 		FLEXOPTIONS_COMPLETED,
 
-		/// <summary>
-		/// States with an R_ prefix mirror idle, dead, downloading, error and updating.
-		/// </summary>
+		//states with an R_ prefix mirror idle, dead, downloading, error and updating
 		R_IDLE,
 		R_DEAD,
 		R_DOWNLOADING,
