@@ -127,7 +127,6 @@ namespace DorroVan
                         models = FupInfo.Models_ALLULI;
                         break;
                     default:
-                        models = new List<string>();
                         // Leaves this loop, so this type and every type after it get no map entry.
                         throw new Exception("Model list non found for devType " + type.ToString());
                 }

@@ -4,7 +4,8 @@ using System.ComponentModel;
 using System.Media;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Input;using System.Windows.Media;
+using System.Windows.Input;
+using System.Windows.Media;
 using System.Windows.Media.Animation;
 
 namespace DorroVan

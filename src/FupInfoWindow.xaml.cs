@@ -35,7 +35,7 @@ namespace DorroVan
             // Below 100, this shows "Loading" and resets the normal brush, which clears the error
             // colour of an earlier failure. At 100 only the bar value changes; the status comes
             // from OnFupValidatorResult.
-            if (progress < 100.0)
+            if (progress < 100)
             {
                 m_StatusTextbox.Text = "Loading";
                 m_FupTextDetail.Text = FWCheckManager.Instance.LastError;

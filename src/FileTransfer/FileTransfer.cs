@@ -1,9 +1,3 @@
-using Tftp.Net;
-using UClassLibrary;
-using WindowsFirewallHelper;
-using System.Net.NetworkInformation;
-using System.Windows;
-
 namespace DorroVan.FileTransfer {
 	/// <summary>
 	/// Raised with each notice from the file-transfer server.

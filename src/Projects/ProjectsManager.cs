@@ -378,9 +378,8 @@ namespace DorroVan.Projects
                                 {
                                     // Only the exact text Descending gives descending order;
                                     // anything else is ascending.
-                                    ListSortDirection dir = xatt.InnerText.Trim().Equals(ListSortDirection.Descending.ToString()) ?
+                                    pd.OrderingDirection = xatt.InnerText.Trim().Equals(ListSortDirection.Descending.ToString()) ?
                                         ListSortDirection.Descending : ListSortDirection.Ascending;
-                                    pd.OrderingDirection = dir;
                                     
                                 }
                             }
@@ -587,12 +586,12 @@ namespace DorroVan.Projects
                             {
 
                                 XmlNode xdev = doc.CreateElement(XNODE_DEVICE);
-                                XmlAttribute img_Mac = doc.CreateAttribute(XATTRIB_MAC);
-                                img_Mac.Value = mac;
-                                xdev.Attributes.Append(img_Mac);
-                                XmlAttribute img_Checked = doc.CreateAttribute(XATTRIB_CHECKED);
-                                img_Checked.Value = bChecked.ToString();
-                                xdev.Attributes.Append(img_Checked);
+                                XmlAttribute dev_Mac = doc.CreateAttribute(XATTRIB_MAC);
+                                dev_Mac.Value = mac;
+                                xdev.Attributes.Append(dev_Mac);
+                                XmlAttribute dev_Checked = doc.CreateAttribute(XATTRIB_CHECKED);
+                                dev_Checked.Value = bChecked.ToString();
+                                xdev.Attributes.Append(dev_Checked);
 
                                 root.AppendChild(xdev);
                             }
